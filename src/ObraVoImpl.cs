@@ -106,7 +106,7 @@ namespace FenlaVio.ObraVo
             string rel = null;
             if (context.InputParameters.Contains("Relationship"))
             {
-                rel = context.InputParameters["Relationship"].ToString();
+                rel = ((Relationship)context.InputParameters["Relationship"]).SchemaName;
             }
 
             if (string.IsNullOrEmpty(rel))
