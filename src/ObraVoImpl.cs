@@ -76,7 +76,7 @@ namespace FenlaVio.ObraVo
             RegisteredEvents.Add(new Tuple<int, string, string, Action<LocalPluginContext>>(40, delete, "", new Action<LocalPluginContext>(this.OnDelete)));
             // Stage 20 is pre-operation, so values written into the Target are saved with the
             // touchpoint itself and no separate update is needed.
-            RegisteredEvents.Add(new Tuple<int, string, string, Action<LocalPluginContext>>(20, create, "", new Action<LocalPluginContext>(this.OnBATCreate)));
+            RegisteredEvents.Add(new Tuple<int, string, string, Action<LocalPluginContext>>(20, create, "obvenix2_obvenix_attribution_touchpoint", new Action<LocalPluginContext>(this.OnBATCreate)));
 
 
         }
@@ -261,8 +261,8 @@ namespace FenlaVio.ObraVo
                 throw new InvalidPluginExecutionException("Failed to find the Target entity in InputParameters");
             }
             Entity touchpoint = (Entity)context.InputParameters["Target"];
-            // The step is registered for all entities, so every Create reaches this check, and any
-            // record other than a touchpoint throws here and aborts that create.
+            // The handler is registered for touchpoint creates only, so a Target of another entity
+            // here is an error.
             if (touchpoint.LogicalName != "obvenix2_obvenix_attribution_touchpoint")
             {
                 throw new InvalidPluginExecutionException("Its not obvenix2_obvenix_attribution_touchpoint entity");

@@ -135,12 +135,14 @@ namespace FenlaVio.ObraVo.Tests
         }
 
         [Fact]
-        public void TouchpointCreate_WithWrongTarget_Throws()
+        public void Create_ThrowsOnlyForTouchpointWithoutOpportunity()
         {
             var contact = new Entity("contact", Guid.NewGuid());
             var unlinked = new Entity(Touchpoint, Guid.NewGuid());
 
-            Assert.Throws<InvalidPluginExecutionException>(() => Run(20, "Create", "contact", contact.Id, pc => pc.InputParameters["Target"] = contact));
+            // The create step is registered for touchpoints only, so other creates go through untouched.
+            Run(20, "Create", "contact", contact.Id, pc => pc.InputParameters["Target"] = contact);
+            Assert.Empty(contact.Attributes);
             Assert.Throws<InvalidPluginExecutionException>(() => Run(20, "Create", Touchpoint, unlinked.Id, pc => pc.InputParameters["Target"] = unlinked));
         }
 
