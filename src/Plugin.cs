@@ -177,6 +177,13 @@ namespace FenlaVio.ObraVo
                 // Blank messages and a missing tracing service are ignored, so tracing never
                 // throws for those cases.
                 if (string.IsNullOrWhiteSpace(formatString) || TracingService == null) return;
+                // A message without values is traced as it is, so braces in it are not read as a
+                // format.
+                if (parameters.Length == 0)
+                {
+                    TracingService.Trace("{0}", formatString);
+                    return;
+                }
                 TracingService.Trace(formatString, parameters);
             }
         }
