@@ -220,22 +220,22 @@ namespace FenlaVio.ObraVo
                 // change from 100 to 150 updates every linked touchpoint.
                 if (preImageAmount == null || !preImageAmount.Equals(postImageAmount))
                 {
-                    OrganizationServiceContext context1 = new OrganizationServiceContext(localContext.OrganizationService);
+                    OrganizationServiceContext serviceContext = new OrganizationServiceContext(localContext.OrganizationService);
                     try
                     {
-                        var BATs = from c in context1.CreateQuery("obvenix2_obvenix_attribution_touchpoint")
+                        var BATs = from c in serviceContext.CreateQuery("obvenix2_obvenix_attribution_touchpoint")
                                    where c["obvenix2_opportunityid"].Equals(opportunityId)
                                    select c;
                         foreach (Entity bat in BATs)
                         {
                             bat["obvenix2_opportunity_amount"] = postImageAmount;
-                            context1.UpdateObject(bat);
+                            serviceContext.UpdateObject(bat);
                         }
                         localContext.Trace("Saving amount on BATs");
                         // All touchpoint updates are sent together by one SaveChanges call. A
                         // fault on any of them is rethrown, which rolls back the opportunity
                         // update too.
-                        context1.SaveChanges();
+                        serviceContext.SaveChanges();
                     }
                     catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> ex)
                     {
@@ -278,12 +278,12 @@ namespace FenlaVio.ObraVo
             Guid opportunityId = ((EntityReference)touchpoint.Attributes["obvenix2_opportunityid"]).Id;
             localContext.Trace("Was able to fetch Opportunity Id {0} from touchpoint", opportunityId.ToString());
 
-            OrganizationServiceContext context1 = new OrganizationServiceContext(localContext.OrganizationService);
+            OrganizationServiceContext serviceContext = new OrganizationServiceContext(localContext.OrganizationService);
             try
             {
                 // First() throws when no opportunity has this id, and that error is not a
                 // FaultException, so the catch below does not wrap it.
-                var opportunity = (from c in context1.CreateQuery("opportunity")
+                var opportunity = (from c in serviceContext.CreateQuery("opportunity")
                                    where c["opportunityid"].Equals(opportunityId)
                                    select c).First();
 
@@ -314,9 +314,9 @@ namespace FenlaVio.ObraVo
                 touchpoint.Attributes["obvenix2_opportunity_amount"] = amount;
                 localContext.Trace("Saving amount on touchpoint");
 
-                // The touchpoint is not tracked by context1, so this call sends nothing. The
+                // The touchpoint is not tracked by serviceContext, so this call sends nothing. The
                 // values are saved because the Target is changed in a pre-operation stage.
-                context1.SaveChanges();
+                serviceContext.SaveChanges();
             }
             catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> ex)
             {
